@@ -290,7 +290,7 @@ namespace Updater
 
                 _MainWindow.LabelStatus.Text = $"Downloading {i} out of {files.Count} files";
 
-                using (var request = new HttpRequestMessage(HttpMethod.Get, "https://updates.example/main/anticheat/" + file.Path))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, Properties.Settings.Default.UpdateUrl + "anticheat/" + file.Path))
                 {
                     using (var response = await httpClient.SendAsync(request))
                     {
@@ -352,7 +352,7 @@ namespace Updater
         }
         public static async Task<string> GetGHData(string path)
         {
-            using (var request = new HttpRequestMessage(HttpMethod.Get, "https://updates.example/main/" + path + ".txt"))
+            using (var request = new HttpRequestMessage(HttpMethod.Get, Properties.Settings.Default.UpdateUrl + path + ".txt"))
             {
                 using (var response = await httpClient.SendAsync(request))
                 {
