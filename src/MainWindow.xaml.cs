@@ -80,7 +80,8 @@ namespace Updater
                 }
                 else
                 {
-                    await WaitStartSteam(result);
+                    if (!await WaitStartSteam(result))
+                        await DownloadSteam();
                     await Task.Delay(1000);
                 }
             }
@@ -178,6 +179,7 @@ namespace Updater
             {
                 using (var response = await httpClient.SendAsync(request))
                 {
+                    response.EnsureSuccessStatusCode();
                     var setup_name = "SteamSetup.exe";
                     if (File.Exists(setup_name))
                         File.Delete(setup_name);
@@ -242,10 +244,10 @@ namespace Updater
 
         public static bool HasPlus()
         {
-            var productSearcher = new System.Management.ManagementObjectSearcher(
-                "select * from Win32_Product WHERE Name like '%Microsoft Visual C++ 2022%'");
-
-            return productSearcher.Get().Count > 0;
+            using (var productSearcher = new System.Management.ManagementObjectSearcher(
+                "select * from Win32_Product WHERE Name like '%Microsoft Visual C++ 2022%'"))
+            using (var products = productSearcher.Get())
+                return products.Count > 0;
         }
 
         public static async Task DownloadCPlus()
@@ -258,6 +260,7 @@ namespace Updater
             {
                 using (var response = await httpClient.SendAsync(request))
                 {
+                    response.EnsureSuccessStatusCode();
                     var setup_name = "vc_redist.x64.exe";
                     if (File.Exists(setup_name))
                         File.Delete(setup_name);
@@ -294,6 +297,7 @@ namespace Updater
                 {
                     using (var response = await httpClient.SendAsync(request))
                     {
+                        response.EnsureSuccessStatusCode();
                         var setup_name = $"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}{file.Path}";
 
                         if (File.Exists(setup_name))
@@ -329,7 +333,7 @@ namespace Updater
             }
             catch
             {
-
+                throw;
             }
         }
         private static bool IsInsideCurrentDirectory(string relative)
