@@ -173,9 +173,8 @@ namespace Updater
         {
             _MainWindow.LabelStatus.Text = "Downloading Steam";
 
-            var httpMethod = HttpMethod.Get;
             var url = await GetGHData("NeedDownloadSteam");
-            using (var request = new HttpRequestMessage(httpMethod, url))
+            using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 using (var response = await httpClient.SendAsync(request))
                 {
@@ -184,7 +183,7 @@ namespace Updater
                     if (File.Exists(setup_name))
                         File.Delete(setup_name);
 
-                    using (var fs = new FileStream(setup_name.Replace('/', '\\'), FileMode.CreateNew))
+                    using (var fs = new FileStream(setup_name, FileMode.CreateNew))
                     {
                         await response.Content.CopyToAsync(fs);
                     }
@@ -254,9 +253,8 @@ namespace Updater
         {
             _MainWindow.LabelStatus.Text = "Downloading C++";
 
-            var httpMethod = HttpMethod.Get;
             var url = await GetGHData("NeedDownloadCPlus");
-            using (var request = new HttpRequestMessage(httpMethod, url))
+            using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 using (var response = await httpClient.SendAsync(request))
                 {
@@ -265,7 +263,7 @@ namespace Updater
                     if (File.Exists(setup_name))
                         File.Delete(setup_name);
 
-                    using (var fs = new FileStream(setup_name.Replace('/', '\\'), FileMode.CreateNew))
+                    using (var fs = new FileStream(setup_name, FileMode.CreateNew))
                     {
                         await response.Content.CopyToAsync(fs);
                     }
