@@ -231,9 +231,9 @@ namespace Updater
         {
             try
             {
-                string conn = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Valve\\Steam\\ActiveProcess").GetValue("ActiveUser").ToString();
+                string activeUser = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Valve\\Steam\\ActiveProcess").GetValue("ActiveUser").ToString();
 
-                return Int32.TryParse(conn, out var numerik) && numerik != 0;
+                return Int32.TryParse(activeUser, out var userId) && userId != 0;
             }
             catch
             {
@@ -296,16 +296,16 @@ namespace Updater
                     using (var response = await httpClient.SendAsync(request))
                     {
                         response.EnsureSuccessStatusCode();
-                        var setup_name = $"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}{file.Path}";
+                        var file_path = $"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}{file.Path}";
 
-                        if (File.Exists(setup_name))
-                            File.Delete(setup_name);
+                        if (File.Exists(file_path))
+                            File.Delete(file_path);
 
-                        var ind = setup_name.LastIndexOf('/');
+                        var ind = file_path.LastIndexOf('/');
 
                         if(ind != -1)
                         {
-                            var path = setup_name.Remove(ind);
+                            var path = file_path.Remove(ind);
 
                             if(!Directory.Exists(path))
                             {
@@ -314,7 +314,7 @@ namespace Updater
                         }
 
 
-                        using (var fs = new FileStream(setup_name.Replace('/', '\\'), FileMode.CreateNew))
+                        using (var fs = new FileStream(file_path.Replace('/', '\\'), FileMode.CreateNew))
                         {
                             await response.Content.CopyToAsync(fs);
                         }
