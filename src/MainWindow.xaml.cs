@@ -325,14 +325,7 @@ namespace Updater
 
         public static void StartAntiCheat()
         {
-            try
-            {
-                Process.Start($"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}AntiCheat.exe");
-            }
-            catch
-            {
-                throw;
-            }
+            Process.Start($"{Environment.CurrentDirectory}{Path.DirectorySeparatorChar}AntiCheat.exe");
         }
         private static bool IsInsideCurrentDirectory(string relative)
         {
